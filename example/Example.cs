@@ -8,7 +8,7 @@ using UnityEngine.UI;
 public class Example
 {
     public const float FrameTime = 1 / 60f;
-    public static readonly Color None = new(1, 1, 1, 1), Handled = new(0, 1, 0, 1), Failed = new(1, 0, 0, 1), Missed = new(0.5f, 0.5f, 0.5f, 1);
+    public static readonly Color Handled = new(0, 1, 0, 1), Failed = new(1, 0, 0, 1), Missed = new(0.5f, 0.5f, 0.5f, 1);
 
     public Menu menu;
     public Game game;
@@ -36,9 +36,7 @@ public class Example
             var prefab = new GameObject();
             prefab.AddComponent<RectTransform>();
             var note = prefab.AddComponent<Note>();
-            var image = prefab.AddComponent<Image>();
-            image.color = None;
-            Set(note, ("image", image), ("handledColor", Handled), ("missedColor", Missed), ("failedColor", Failed));
+            Set(note, ("image", prefab.AddComponent<Image>()), ("handledColor", Handled), ("missedColor", Missed), ("failedColor", Failed));
             source = new GameObject().AddComponent<AudioSource>();
             source.clip = new AudioClip();
             gameOverUI = new GameObject();
@@ -68,17 +66,19 @@ public class Example
             time += FrameTime;
             var keys = presses.Where(p => p.at <= time && p.at > time - FrameTime).Select(p => p.key).ToArray();
             foreach (var key in keys)
-                Console.WriteLine($"{time:0.00}s: key {key}");
+                Say($"key {key}");
             int played = source.started.Count;
             Engine.Frame(FrameTime, keys);
             if (source.started.Count > played)
-                Console.WriteLine($"{time:0.00}s: audio started from {source.started[^1].time}s");
+                Say($"audio started from {source.started[^1].time}s");
             if (Array.FindIndex(levels, l => l.activeSelf) is var shown && shown > level)
-                Console.WriteLine($"{time:0.00}s: level {level = shown} shown");
+                Say($"level {level = shown} shown");
             if (gameOverUI.activeSelf)
-                Console.WriteLine($"{time:0.00}s: game over, score {scoreSlider.value}");
+                Say($"game over, score {scoreSlider.value}");
         }
     }
+
+    void Say(string what) { Console.WriteLine($"{time:0.00}s: {what}"); }
 
     public IEnumerable<Note> Notes => Engine.Objects.Select(o => o.GetComponent<Note>()).Where(n => n?.GetComponent<RectTransform>().parent == noteParent);
 

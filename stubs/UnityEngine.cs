@@ -18,7 +18,7 @@ public class Object
             if (c is MonoBehaviour m)
                 m.started = false;
             for (var t = c.GetType(); t != null; t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                foreach (var f in t.GetFields(Engine.Fields | BindingFlags.DeclaredOnly))
                     f.SetValue(c, Map(f.GetValue(c)));
         }
         to.GetComponent<Transform>().parent = parent;
@@ -28,7 +28,7 @@ public class Object
 
 public class GameObject : Object
 {
-    internal List<Component> components = new List<Component>();
+    internal List<Component> components = [];
     public bool activeSelf { get; internal set; } = true;
 
     public GameObject() { Engine.Objects.Add(this); }
@@ -88,7 +88,7 @@ public class AudioSource : Component
     public float time;
     public AudioClip clip;
     // No sound device: what was started, and from what time.
-    public readonly List<(AudioClip clip, float time)> started = new List<(AudioClip, float)>();
+    public readonly List<(AudioClip clip, float time)> started = [];
 
     public void PlayOneShot(AudioClip clip) { started.Add((clip, time)); }
 }
@@ -114,10 +114,11 @@ public static class Input
 public static class Engine
 {
     // The build settings' scenes: each builds its objects when loaded.
-    public static readonly Dictionary<string, Action> Scenes = new Dictionary<string, Action>();
-    public static readonly List<GameObject> Objects = new List<GameObject>();
-    static readonly List<(IEnumerator routine, float at)> routines = new List<(IEnumerator, float)>();
+    public static readonly Dictionary<string, Action> Scenes = [];
+    public static readonly List<GameObject> Objects = [];
+    static readonly List<(IEnumerator routine, float at)> routines = [];
     static float time;
+    internal const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     internal static void Load(string name)
     {
@@ -162,6 +163,6 @@ public static class Engine
 
     static void Call(MonoBehaviour b, string name)
     {
-        b.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.Invoke(b, null);
+        b.GetType().GetMethod(name, Fields)?.Invoke(b, null);
     }
 }

@@ -1,0 +1,102 @@
+using NAudio.Midi;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+// One test a job, through the example's scenes, on songs written here; the game starts 1 s after the scene opens.
+public class GameTests
+{
+    // Opens the menu and clicks Play; each note is (track, tick, MIDI note number), tracks 1 and 2 are loaded.
+    static Example Play(float[] switchTimes, params (int track, long tick, int note)[] notes)
+    {
+        var song = new MidiEventCollection(1, 480);
+        foreach (var (track, tick, note) in notes)
+        {
+            var on = new NoteOnEvent(tick, 1, note, 100, 60);
+            song.AddEvent(on, track);
+            song.AddEvent(on.OffEvent, track);
+        }
+        for (int track = 0; track < 3; track++)
+            song.AddEvent(new MetaEvent(MetaEventType.EndTrack, 0, 99999), track);
+        var file = new MemoryStream();
+        MidiFile.Export(file, song);
+        var example = new Example(file.ToArray(), [1, 2], switchTimes);
+        SceneManager.LoadScene("Menu");
+        example.menu.OnPlayButton();
+        return example;
+    }
+
+    static string[] Colours(Example example) => example.Notes.Select(Example.ColourName).ToArray();
+
+    [Fact]
+    public void PlayOpensTheGame()
+    {
+        var example = Play([9], (1, 720, 60));
+        Assert.DoesNotContain(example.menu.gameObject, Engine.Objects);
+        example.Run(0.1f);
+        Assert.Single(example.Notes);
+    }
+
+    [Fact]
+    public void SongLoadsOneNotePerNoteOn()
+    {
+        var example = Play([9], (1, 720, 60), (1, 1440, 64), (2, 69120 + 480, 65));
+        example.Run(0.1f);
+        var placed = example.Notes.Select(n => n.GetComponent<RectTransform>()).Select(t => (t.anchoredPosition.x, t.localEulerAngles.z));
+        Assert.Equal([(200f, 0f), (400f, 180f), (19700f, 90f)], placed);
+    }
+
+    [Fact]
+    public void AudioStartsAfterOneSecondAndTheTrackScrolls()
+    {
+        var example = Play([9], (1, 720, 60));
+        example.Run(0.99f);
+        Assert.Empty(example.source.started);
+        example.Run(1.1f);
+        Assert.Equal((example.source.clip, 0f), Assert.Single(example.source.started));
+        example.Run(2);
+        var gameTime = (float)typeof(Game).GetField("gameTime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(example.game);
+        Assert.InRange(gameTime, 0.9f, 1);
+        Assert.Equal(-(200 * gameTime) - 533, example.noteParent.anchoredPosition.x, 3);
+    }
+
+    [Fact]
+    public void RightKeyHitsTheNote()
+    {
+        var example = Play([9], (1, 720, 60));
+        example.Run(3, (2, KeyCode.RightArrow));
+        Assert.Equal(["handled"], Colours(example));
+    }
+
+    // A wrong key fails the note, none within 0.175 s misses it, a press over 0.2 s early is ignored.
+    [Fact]
+    public void JudgingRules()
+    {
+        var example = Play([9], (1, 720, 60), (1, 1440, 60), (1, 2160, 60));
+        example.Run(5, (2, KeyCode.LeftArrow), (3.5f, KeyCode.LeftArrow), (4.1f, KeyCode.RightArrow));
+        Assert.Equal(["failed", "missed", "handled"], Colours(example));
+    }
+
+    [Fact]
+    public void LevelsSwitchAndTheGameEndsWithTheScore()
+    {
+        var example = Play([2, 3, 4], (1, 720, 60), (1, 1080, 60));
+        example.Run(3.5f, (2, KeyCode.RightArrow));
+        Assert.Equal([false, true, false], example.levels.Select(l => l.activeSelf));
+        example.Run(9);
+        Assert.Equal([false, false, true], example.levels.Select(l => l.activeSelf));
+        Assert.True(example.gameOverUI.activeSelf);
+        Assert.Equal(0.5f, example.scoreSlider.value);
+    }
+
+    [Fact]
+    public void ExitOpensTheMenu()
+    {
+        var example = Play([1]);
+        example.Run(3);
+        var game = example.game.gameObject;
+        example.game.OnExitBtn();
+        Assert.DoesNotContain(game, Engine.Objects);
+        Assert.Contains(example.menu.gameObject, Engine.Objects);
+    }
+}
