@@ -1,5 +1,4 @@
-// The host's part: Unity would build the Menu and Game scenes from their scene files, run the frames and show
-// the screen. Here the scenes are built in code, frames run at a fixed rate and what would show is printed.
+// The host's part, which Unity plays: builds the scenes as their files would, runs frames, prints what would show.
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -7,7 +6,7 @@ using UnityEngine.UI;
 
 public class Example
 {
-    public const float FrameTime = 1 / 60f;
+    const float FrameTime = 1 / 60f;
     public static readonly Color Handled = new(0, 1, 0, 1), Failed = new(1, 0, 0, 1), Missed = new(0.5f, 0.5f, 0.5f, 1);
 
     public Menu menu;

@@ -92,9 +92,9 @@ public class Game : MonoBehaviour
                 NoteOnEvent noteOn = (NoteOnEvent)e;
                 int noteNumber = noteOn.NoteNumber;
                 // MIDI note 21 maps to index 0 (A); each further semitone steps one name, wrapping
-                // every 12, so note 60 gives (60-21)%12 = 3, C. Numbers below 21 give a negative
-                // remainder and an undefined enum value.
-                Note note = (Note)((noteNumber - 21) % 12);
+                // every 12, so note 60 gives (60+3)%12 = 3, C. Adding 3 rather than taking 21 keeps
+                // numbers below 21 in range too.
+                Note note = (Note)((noteNumber + 3) % 12);
 
                 long absTime = e.AbsoluteTime;
                 float timeTmp;
@@ -226,8 +226,8 @@ public class Game : MonoBehaviour
     private void ShowGameOverUI()
     {
         gameOverUI.SetActive(true);
-        // If no note was judged, both counts are zero and the value is NaN.
-        scoreSlider.value = (float)successCount / (successCount + failCount);
+        // If no note was judged, the score is 0.
+        scoreSlider.value = (float)successCount / System.Math.Max(1, successCount + failCount);
     }
 
     public void OnExitBtn()

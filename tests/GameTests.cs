@@ -47,6 +47,14 @@ public class GameTests
     }
 
     [Fact]
+    public void NoteBelow21WrapsIntoTheNames()
+    {
+        var example = Play([9], (1, 720, 12));
+        example.Run(3, (2, KeyCode.RightArrow));
+        Assert.Equal(["handled"], Colours(example));
+    }
+
+    [Fact]
     public void AudioStartsAfterOneSecondAndTheTrackScrolls()
     {
         var example = Play([9], (1, 720, 60));
@@ -87,6 +95,14 @@ public class GameTests
         Assert.Equal([false, false, true], example.levels.Select(l => l.activeSelf));
         Assert.True(example.gameOverUI.activeSelf);
         Assert.Equal(0.5f, example.scoreSlider.value);
+    }
+
+    [Fact]
+    public void ScoreIsZeroWhenNoNoteWasJudged()
+    {
+        var example = Play([1], (1, 7200, 60));
+        example.Run(9);
+        Assert.Equal(0, example.scoreSlider.value);
     }
 
     [Fact]
