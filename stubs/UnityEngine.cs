@@ -18,7 +18,7 @@ public class Object
             if (c is MonoBehaviour m)
                 m.started = false;
             for (var t = c.GetType(); t != null; t = t.BaseType)
-                foreach (var f in t.GetFields(Engine.Fields | BindingFlags.DeclaredOnly))
+                foreach (var f in t.GetFields(Engine.Members | BindingFlags.DeclaredOnly))
                     f.SetValue(c, Map(f.GetValue(c)));
         }
         to.GetComponent<Transform>().parent = parent;
@@ -118,7 +118,7 @@ public static class Engine
     public static readonly List<GameObject> Objects = [];
     static readonly List<(IEnumerator routine, float at)> routines = [];
     static float time;
-    internal const BindingFlags Fields = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+    internal const BindingFlags Members = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
 
     internal static void Load(string name)
     {
@@ -163,6 +163,6 @@ public static class Engine
 
     static void Call(MonoBehaviour b, string name)
     {
-        b.GetType().GetMethod(name, Fields)?.Invoke(b, null);
+        b.GetType().GetMethod(name, Members)?.Invoke(b, null);
     }
 }
