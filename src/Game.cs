@@ -176,8 +176,8 @@ public class Game : MonoBehaviour
             if (next != null && key != -1)
                 HandleKey(key, next);
 
-            // A note not hit within 0.175 s after its time counts as a miss.
-            if (next != null && next.time + 0.175f < gameTime)
+            // A note not judged by a key within 0.175 s after its time counts as a miss.
+            else if (next != null && next.time + 0.175f < gameTime)
             {
                 nextEvent++;
                 failCount++;

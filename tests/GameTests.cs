@@ -76,13 +76,19 @@ public class GameTests
         Assert.Equal(["handled"], Colours(example));
     }
 
-    // A wrong key fails the note, none within 0.175 s misses it, a press over 0.2 s early is ignored.
+    // A wrong key fails the note, none within 0.175 s misses it, a press over 0.2 s early is ignored; a press in
+    // the frame that ends a note's window judges it once.
     [Fact]
     public void JudgingRules()
     {
         var example = Play([9], (1, 720, 60), (1, 1440, 60), (1, 2160, 60));
         example.Run(5, (2, KeyCode.LeftArrow), (3.5f, KeyCode.LeftArrow), (4.1f, KeyCode.RightArrow));
         Assert.Equal(["failed", "missed", "handled"], Colours(example));
+        example = Play([9], (1, 720, 57), (1, 1440, 57));
+        example.Run(2);
+        Engine.Frame(0.3f, KeyCode.RightArrow);
+        example.Run(3, (2.7f, KeyCode.RightArrow));
+        Assert.Equal(["handled", "handled"], Colours(example));
     }
 
     [Fact]
@@ -98,18 +104,12 @@ public class GameTests
     }
 
     [Fact]
-    public void ScoreIsZeroWhenNoNoteWasJudged()
-    {
-        var example = Play([1], (1, 7200, 60));
-        example.Run(9);
-        Assert.Equal(0, example.scoreSlider.value);
-    }
-
-    [Fact]
     public void ExitOpensTheMenu()
     {
         var example = Play([1]);
         example.Run(3);
+        // No note was judged: the score is 0.
+        Assert.Equal(0, example.scoreSlider.value);
         var game = example.game.gameObject;
         example.game.OnExitBtn();
         Assert.DoesNotContain(game, Engine.Objects);
