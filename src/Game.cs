@@ -106,9 +106,9 @@ public class Game : MonoBehaviour
                     timeTmp = absTime / (tempo * 8);
 
                 global::Note instanceTmp = Instantiate(notePrefab, noteParent);
-                // Key groups the twelve note names in fours: indices 0-3 give key 1, 4-7 key 2,
-                // 8-11 key 3.
-                var r = new RhythmEvent(note, (int)note / 4 + 1, timeTmp, instanceTmp);
+                // Key groups the twelve note names in threes: indices 0-2 give key 1, 3-5 key 2,
+                // 6-8 key 3, 9-11 key 4.
+                var r = new RhythmEvent(note, (int)note / 3 + 1, timeTmp, instanceTmp);
                 // Horizontal position is time times pixelsPerSecond, so scrolling the parent by
                 // the same rate brings each note to a fixed screen point when gameTime reaches its
                 // time.

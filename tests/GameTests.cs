@@ -37,21 +37,14 @@ public class GameTests
         Assert.Single(example.Notes);
     }
 
+    // Note 12, below MIDI 21, wraps into the names as C.
     [Fact]
     public void SongLoadsOneNotePerNoteOn()
     {
-        var example = Play([9], (1, 720, 60), (1, 1440, 64), (2, 69120 + 480, 65));
+        var example = Play([9], (1, 720, 57), (1, 1440, 12), (1, 2160, 64), (2, 69120 + 480, 67));
         example.Run(0.1f);
         var placed = example.Notes.Select(n => n.GetComponent<RectTransform>()).Select(t => (t.anchoredPosition.x, t.localEulerAngles.z));
-        Assert.Equal([(200f, 0f), (400f, 180f), (19700f, 90f)], placed);
-    }
-
-    [Fact]
-    public void NoteBelow21WrapsIntoTheNames()
-    {
-        var example = Play([9], (1, 720, 12));
-        example.Run(3, (2, KeyCode.RightArrow));
-        Assert.Equal(["handled"], Colours(example));
+        Assert.Equal([(200f, 0f), (400f, 180f), (600f, 90f), (19700f, 270f)], placed);
     }
 
     [Fact]
@@ -71,9 +64,9 @@ public class GameTests
     [Fact]
     public void RightKeyHitsTheNote()
     {
-        var example = Play([9], (1, 720, 60));
-        example.Run(3, (2, KeyCode.RightArrow));
-        Assert.Equal(["handled"], Colours(example));
+        var example = Play([9], (1, 720, 57), (1, 1440, 67));
+        example.Run(4, (2, KeyCode.RightArrow), (3, KeyCode.DownArrow));
+        Assert.Equal(["handled", "handled"], Colours(example));
     }
 
     // A wrong key fails the note, none within 0.175 s misses it, a press over 0.2 s early is ignored; a press in
@@ -81,7 +74,7 @@ public class GameTests
     [Fact]
     public void JudgingRules()
     {
-        var example = Play([9], (1, 720, 60), (1, 1440, 60), (1, 2160, 60));
+        var example = Play([9], (1, 720, 57), (1, 1440, 57), (1, 2160, 57));
         example.Run(5, (2, KeyCode.LeftArrow), (3.5f, KeyCode.LeftArrow), (4.1f, KeyCode.RightArrow));
         Assert.Equal(["failed", "missed", "handled"], Colours(example));
         example = Play([9], (1, 720, 57), (1, 1440, 57));
@@ -94,7 +87,7 @@ public class GameTests
     [Fact]
     public void LevelsSwitchAndTheGameEndsWithTheScore()
     {
-        var example = Play([2, 3, 4], (1, 720, 60), (1, 1080, 60));
+        var example = Play([2, 3, 4], (1, 720, 57), (1, 1080, 57));
         example.Run(3.5f, (2, KeyCode.RightArrow));
         Assert.Equal([false, true, false], example.levels.Select(l => l.activeSelf));
         example.Run(9);
