@@ -86,7 +86,7 @@ public class Game : MonoBehaviour
 
             foreach (MidiEvent e in midi.Events[i])
             {
-                if (e.CommandCode != MidiCommandCode.NoteOn)
+                if (!MidiEvent.IsNoteOn(e))
                     continue;
 
                 NoteOnEvent noteOn = (NoteOnEvent)e;

@@ -6,7 +6,8 @@ using Xunit;
 // One test a job, through the example's scenes, on songs written here; the game starts 1 s after the scene opens.
 public class GameTests
 {
-    // Opens the menu and clicks Play; each note is (track, tick, MIDI note number), tracks 1 and 2 are loaded.
+    // Opens the menu and clicks Play; each note is (track, tick, MIDI note number), ended by a NoteOn of velocity 0;
+    // tracks 1 and 2 are loaded.
     static Example Play(float[] switchTimes, params (int track, long tick, int note)[] notes)
     {
         var song = new MidiEventCollection(1, 480);
@@ -14,7 +15,7 @@ public class GameTests
         {
             var on = new NoteOnEvent(tick, 1, note, 100, 60);
             song.AddEvent(on, track);
-            song.AddEvent(on.OffEvent, track);
+            song.AddEvent(new NoteOnEvent(tick + 60, 1, note, 0, 0), track);
         }
         for (int track = 0; track < 3; track++)
             song.AddEvent(new MetaEvent(MetaEventType.EndTrack, 0, 99999), track);
