@@ -139,7 +139,7 @@ public class Game : MonoBehaviour
         yield return new WaitForSeconds(1f);
 
         source.time = gameTime;
-        source.PlayOneShot(source.clip);
+        source.Play();
 
         isPlaying = true;
     }

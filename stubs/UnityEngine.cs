@@ -90,7 +90,7 @@ public class AudioSource : Component
     // No sound device: what was started, and from what time.
     public readonly List<(AudioClip clip, float time)> started = [];
 
-    public void PlayOneShot(AudioClip clip) { started.Add((clip, time)); }
+    public void Play() { started.Add((clip, time)); }
 }
 
 public class WaitForSeconds(float seconds)

@@ -52,13 +52,15 @@ public class GameTests
     public void AudioStartsAfterOneSecondAndTheTrackScrolls()
     {
         var example = Play([9], (1, 720, 60));
+        var field = typeof(Game).GetField("gameTime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        field.SetValue(example.game, 5f);
         example.Run(0.99f);
         Assert.Empty(example.source.started);
         example.Run(1.1f);
-        Assert.Equal((example.source.clip, 0f), Assert.Single(example.source.started));
+        Assert.Equal((example.source.clip, 5f), Assert.Single(example.source.started));
         example.Run(2);
-        var gameTime = (float)typeof(Game).GetField("gameTime", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(example.game);
-        Assert.InRange(gameTime, 0.9f, 1);
+        var gameTime = (float)field.GetValue(example.game);
+        Assert.InRange(gameTime, 5.9f, 6);
         Assert.Equal(-(200 * gameTime) - 533, example.noteParent.anchoredPosition.x, 3);
     }
 
