@@ -73,8 +73,7 @@ public class Game : MonoBehaviour
 
     private void ParseSongData()
     {
-        System.IO.Stream tmpFile= new MemoryStream(midiFile.bytes);
-        midi = new MidiFile(tmpFile, true);
+        midi = new MidiFile(new MemoryStream(midiFile.bytes), true);
         float tempo = 90f;
         // With tempo 90, trackLength is 8640/90 = 96 and musicLength is 96*8*90 = 69120 ticks.
         float trackLength = 8640f / tempo;
