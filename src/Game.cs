@@ -96,22 +96,22 @@ public class Game : MonoBehaviour
                 Note note = (Note)((noteNumber + 3) % 12);
 
                 long absTime = e.AbsoluteTime;
-                float timeTmp;
+                float time;
                 // Only the last listed track uses this offset formula, counting ticks past
                 // musicLength at 480 per unit plus 1.5; every other track divides ticks by 720.
                 if (t == tracksToLoad.Length - 1)
-                    timeTmp = trackLength + (absTime - musicLength) / 480f + 1.5f;
+                    time = trackLength + (absTime - musicLength) / 480f + 1.5f;
                 else
-                    timeTmp = absTime / (tempo * 8);
+                    time = absTime / (tempo * 8);
 
-                global::Note instanceTmp = Instantiate(notePrefab, noteParent);
+                global::Note instance = Instantiate(notePrefab, noteParent);
                 // Key groups the twelve note names in threes: indices 0-2 give key 1, 3-5 key 2,
                 // 6-8 key 3, 9-11 key 4.
-                var r = new RhythmEvent(note, (int)note / 3 + 1, timeTmp, instanceTmp);
+                var r = new RhythmEvent(note, (int)note / 3 + 1, time, instance);
                 // Horizontal position is time times pixelsPerSecond, so scrolling the parent by
                 // the same rate brings each note to a fixed screen point when gameTime reaches its
                 // time.
-                instanceTmp.SetNote(AngleFromKey(r.key), timeTmp * pixelsPerSecond);
+                instance.SetNote(AngleFromKey(r.key), time * pixelsPerSecond);
                 song.Add(r);
             }
         }
